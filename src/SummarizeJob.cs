@@ -4,7 +4,6 @@
  */
 using Verse;
 using RimWorld;
-using RimTalkMemoryChain.Storage;
 using UnityEngine;
 
 namespace RimTalkMemoryChain

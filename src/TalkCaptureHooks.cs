@@ -16,8 +16,6 @@ using System.Text;
 using Verse;
 using RimWorld;
 using HarmonyLib;
-using RimTalkMemoryChain.Storage;
-using RimTalkMemoryChain.Summary;
 
 namespace RimTalkMemoryChain
 {
