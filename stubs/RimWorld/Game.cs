@@ -211,6 +211,16 @@ namespace Verse
             }
             UIRoot.OnGUI();
         }
+
+        /// <summary>Game time passes by the given ticks, a frame for each in-game hour.</summary>
+        public static void PassTime(int ticks)
+        {
+            for (; ticks > 0; ticks -= GenDate.TicksPerHour)
+            {
+                Current.Game.tickManager.ticksGame += Math.Min(ticks, GenDate.TicksPerHour) - 1;
+                Frame();
+            }
+        }
     }
 
     public class Map
