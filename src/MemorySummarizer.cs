@@ -581,8 +581,8 @@ namespace RimTalkMemoryChain
         }
 
         /// <summary>
-        /// Clears what ClearQueues clears plus the priority slot and the backoff, so queued work
-        /// can start at once.
+        /// Clears what ClearQueues clears plus the priority slot, the backoff and the cached ledger
+        /// of an earlier game, so queued work can start at once on this game's ledger.
         /// </summary>
         public static void ResetEverything()
         {
@@ -593,6 +593,7 @@ namespace RimTalkMemoryChain
             FailCountMap.Clear();
             _pendingCount = 0;
             _nextRetryTime = DateTime.MinValue;
+            _cachedLedger = null;
             MemoryChainLog.Debug("RMT_Debug_SummarizerReset".Translate());
         }
 
