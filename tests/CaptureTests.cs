@@ -62,6 +62,8 @@ public class CaptureTests : HostTest
     public void PromptCarriesTheSpeakersMemoryChain()
     {
         Assert.False(PromptManager.Instance.VariableStore.Variables.ContainsKey("memory_chain"));
+        // Memory texts are cached per speaker set and tick; an hour of its own keeps other tests' texts apart.
+        Verse.Root.PassTime(7 * 2500 + 11);
         Run("pawn Alice Kitchen", "pawn Bob Kitchen", "pawn Carl -");
         string first = Run("talk Alice Bob");
         Assert.Contains("What they remember:\n\nContinue", first);

@@ -156,7 +156,8 @@ namespace Verse
             string name = AssemblyName.GetAssemblyName(path).Name;
             Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
             if (loaded != null) return loaded;
-            if (File.Exists(Path.Combine(AppContext.BaseDirectory, name + ".dll"))) return Assembly.Load(name);
+            string[] appAssemblies = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator);
+            if (appAssemblies.Any(p => Path.GetFileNameWithoutExtension(p) == name)) return Assembly.Load(name);
             return Assembly.LoadFrom(path);
         }
     }
