@@ -183,6 +183,9 @@ namespace Verse
             return text;
         }
 
+        /// <summary>A widget's text without rich-text tags.</summary>
+        private static string Plain(DrawnItem d) => Regex.Replace(d.text, "<[^>]+>", "");
+
         /// <summary>The screen as text: each layer with the widgets it drew, numbered for clicking.</summary>
         public static string Print()
         {
@@ -191,7 +194,7 @@ namespace Verse
             for (int i = 0; i < Drawn.Count; i++)
             {
                 DrawnItem d = Drawn[i];
-                string t = Regex.Replace(d.text, "<[^>]+>", "").Replace("\n", " / ");
+                string t = Plain(d).Replace("\n", " / ");
                 string line = d.kind switch
                 {
                     "window" => $"== {t} ==",
@@ -214,7 +217,6 @@ namespace Verse
         {
             if (what.StartsWith("#") && int.TryParse(what.Substring(1), out int i) && i >= 0 && i < Drawn.Count) return Drawn[i];
             var shown = Drawn.Where(d => d.kind != "window" && d.kind != "area").Reverse().ToList();
-            string Plain(DrawnItem d) => Regex.Replace(d.text, "<[^>]+>", "");
             return shown.FirstOrDefault(d => Plain(d) == what) ?? shown.FirstOrDefault(d => Plain(d).Contains(what));
         }
     }
@@ -306,9 +308,6 @@ namespace Verse
 
         public static void EndScrollView() => UIRoot.EndGroup();
 
-        public static void BeginGroup(Rect rect) => UIRoot.BeginGroup(rect);
-        public static void EndGroup() => UIRoot.EndGroup();
-
         /// <summary>Only narrow boxes (status strips) are kept in the record; fills and frames are not.</summary>
         public static void DrawBoxSolid(Rect rect, Color color)
         {
@@ -324,7 +323,6 @@ namespace Verse
     {
         private float curY;
         public float ColumnWidth;
-        public float CurHeight => curY;
 
         public void Begin(Rect rect) { curY = 0f; ColumnWidth = rect.width; UIRoot.BeginGroup(rect); }
         public void End() => UIRoot.EndGroup();

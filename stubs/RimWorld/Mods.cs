@@ -94,7 +94,6 @@ namespace Verse
     {
         public Mod Mod;
         public virtual void ExposeData() { }
-        public void Write() => Mod?.WriteSettings();
     }
 
     public static class LongEventHandler
