@@ -1,7 +1,7 @@
 /*
  * The start: does the host's part and no more. It loads the RimTalk stand-in and the mod from
- * their folders, starts a new game or loads the one saved in the data folder, and then reads host
- * commands from standard input, one a line (see Session.Help).
+ * their folders, starts a new game (in an optional starting quadrum) or loads the one saved in the
+ * data folder, and then reads host commands from standard input, one a line (see Session.Help).
  */
 using System;
 using System.Collections.Generic;
@@ -28,7 +28,7 @@ public class Session
     }
 
     /// <summary>Loads the mods (once a process, as the game does) and starts or loads the game.</summary>
-    public Session(string data)
+    public Session(string data, Quadrum startingQuadrum = Quadrum.Aprimay)
     {
         Root = FindRoot();
         Data = Path.GetFullPath(data);
@@ -36,7 +36,7 @@ public class Session
         LoadedModManager.ConfigFolder = Path.Combine(Data, "Config");
         if (LoadedModManager.RunningMods.Count == 0)
             LoadedModManager.LoadMods(Path.Combine(Root, "stubs", "RimTalk"), Root);
-        if (File.Exists(SavePath)) Game.LoadGame(SavePath); else Game.InitNewGame();
+        if (File.Exists(SavePath)) Game.LoadGame(SavePath); else Game.InitNewGame(startingQuadrum);
         Frames(2);
     }
 
@@ -108,7 +108,7 @@ public class Session
 
     public static void Main(string[] args)
     {
-        var session = new Session(args.Length > 0 ? args[0] : "data");
+        var session = new Session(args.Length > 0 ? args[0] : "data", args.Length > 1 ? Enum.Parse<Quadrum>(args[1]) : Quadrum.Aprimay);
         Console.WriteLine(Help);
         string line;
         while ((line = Console.ReadLine()) != null && line.Trim() != "quit")

@@ -98,14 +98,16 @@ namespace RimTalkMemoryChain
             this.rawText = rawText;
             this.summary = null;
             this.ticksGame = ticksGame;
-            // Year, quadrum and day of quadrum all come from GenDate for this same tick.
-            this.year = GenDate.Year(ticksGame, 0);
-            this.quadrum = GenDate.Quadrum((long)ticksGame, 0);
-            this.dayOfQuadrum = GenDate.DayOfQuadrum((long)ticksGame, 0);
+            // Year, quadrum and day of quadrum all come from GenDate for this same tick, which
+            // GenDate takes as an absolute tick: the game's start tick is added.
+            int absTicks = ticksGame + (Find.TickManager?.gameStartAbsTick ?? 0);
+            this.year = GenDate.Year(absTicks, 0);
+            this.quadrum = GenDate.Quadrum((long)absTicks, 0);
+            this.dayOfQuadrum = GenDate.DayOfQuadrum((long)absTicks, 0);
             // One game day is 60000 ticks, so the position within the day is scaled to 0–23. For
             // ticks 150000: 150000 % 60000 = 30000, and 30000 * 24 / 60000 = 12. Multiplying
             // before dividing keeps the fraction, and 59999 * 24 still fits in an int.
-            this.hourOfDay = (ticksGame % 60000) * 24 / 60000;
+            this.hourOfDay = (absTicks % 60000) * 24 / 60000;
         }
 
         /// <summary>

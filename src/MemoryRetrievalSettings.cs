@@ -69,7 +69,7 @@ namespace RimTalkMemoryChain
             Scribe_Values.Look(ref MultiRoundsPerPerson, "mrMultiRounds", 4);
             Scribe_Values.Look(ref MultiMaxDetailed, "mrMultiDetail", 4);
             Scribe_Values.Look(ref MultiPerPersonMaxDetailed, "mrMultiPerDetail", 2);
-            Scribe_Values.Look(ref MultiDetailWindow, "mrMultiWin", 14);
+            Scribe_Values.Look(ref MultiDetailWindow, "mrMultiWin", 15);
             Scribe_Values.Look(ref MultiTimeWindowHours, "mrMultiTime", 24);
             Scribe_Values.Look(ref MultiMinSimple, "mrMultiMinS", 2);
         }

@@ -31,7 +31,7 @@ namespace RimTalkMemoryChain
         /// <summary>
         /// Single slot for a manual request; the worker takes it before the normal queue and
         /// ignores the backoff for it. A second manual request made before pickup replaces the
-        /// first.
+        /// first and frees its id.
         /// </summary>
         private static SummarizeJob _priorityJob = null;
         /// <summary>
@@ -50,7 +50,7 @@ namespace RimTalkMemoryChain
         /// Failure count per record id, kept across jobs; a scan seeds a new job's retryCount from
         /// it and skips ids that reached MaxRetries, and a success removes the entry.
         /// </summary>
-        private static readonly Dictionary<int, int> FailCountMap = new Dictionary<int, int>();
+        private static readonly ConcurrentDictionary<int, int> FailCountMap = new ConcurrentDictionary<int, int>();
 
         private static readonly ConcurrentQueue<SummarizeJob> PendingJobs = new ConcurrentQueue<SummarizeJob>();
         /// <summary>
@@ -178,7 +178,8 @@ namespace RimTalkMemoryChain
             // Marking the id before the worker picks up the job keeps RequestSummarize from
             // queueing the same record meanwhile.
             ProcessingIds.Add(recordId);
-            _priorityJob = job;
+            var replaced = Interlocked.Exchange(ref _priorityJob, job);
+            if (replaced != null) ProcessingIds.Remove(replaced.recordId);
 
             if (DateTime.Now < _nextRetryTime)
             {
@@ -255,10 +256,9 @@ namespace RimTalkMemoryChain
             {
                 try
                 {
-                    if (_priorityJob != null)
+                    var job = Interlocked.Exchange(ref _priorityJob, null);
+                    if (job != null)
                     {
-                        var job = _priorityJob;
-                        _priorityJob = null;
                         ProcessWork(job);
                         continue;
                     }
@@ -300,7 +300,7 @@ namespace RimTalkMemoryChain
 
             if (!string.IsNullOrEmpty(summary))
             {
-                FailCountMap.Remove(job.recordId);
+                FailCountMap.TryRemove(job.recordId, out _);
                 // The lambda runs later on the main thread, since ledger records are game state.
                 ScheduleMainThread(() => ApplySummary(job.recordId, summary, isFallback: false, wasManual: job.isManual));
             }

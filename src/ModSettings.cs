@@ -84,6 +84,10 @@ namespace RimTalkMemoryChain
         /// </summary>
         private static bool _anyChanged = false;
 
+        // The game creates the settings without loading them when no settings file exists yet, so
+        // the first run is seeded here as well.
+        public ModSettings() { EnsureInitialProfiles(); }
+
         // ---- 持久化 ----
         public override void ExposeData()
         {
@@ -131,16 +135,16 @@ namespace RimTalkMemoryChain
             // this frame.
             _anyChanged = false;
 
-            // 固定的虚拟滚动高度，包含检索设置后大概就1650高度
-            Rect scrollArea = new Rect(0f, 0f, inRect.width - 32f, 1650f);
+            // 虚拟滚动高度：包含检索设置后大概1650，每张 API 卡片（160 + 间隔 12）再加 172
+            Rect scrollArea = new Rect(0f, 0f, inRect.width - 32f, 1650f + ApiProfiles.Count * 172f);
 
             // 开启滚动视图
             Widgets.BeginScrollView(inRect, ref _scrollPos, scrollArea);
 
             var listing = new Listing_Standard();
-            // The listing lays out inside a fixed 1650 px area that is 32 px narrower than the
-            // viewport; anything past that height is cut off, so new sections need a larger
-            // figure.
+            // The listing lays out inside an area 1650 px tall plus 172 px per profile card, 32 px
+            // narrower than the viewport; anything past that height is cut off, so new sections
+            // need a larger figure.
             listing.Begin(scrollArea);
 
             // 基础设置

@@ -252,7 +252,7 @@ namespace RimTalkMemoryChain
             base.PostClose();
             MemoryChainTogglePatch._open = false;
         }
-        private void SetDirty() => _dirty = true;
+        internal void SetDirty() => _dirty = true;
         public override void DoWindowContents(Rect inRect)
         {
             // The ledger is looked up on the world every frame instead of using TargetLedger, and
@@ -544,9 +544,10 @@ namespace RimTalkMemoryChain
             if (Widgets.ButtonText(new Rect(inRect.x, btnY, 140f, 32f), "RMT_Button_SaveAll".Translate()))
             {
                 // Writes into the same record object that the list window draws, so its card shows
-                // the new text.
+                // the new text, and marks that window dirty so its filter and counts are rebuilt.
                 _rec.summary = _sumBuf;
                 _rec.rawText = _rawBuf;
+                Find.WindowStack.WindowOfType<Window_MemoryChain>()?.SetDirty();
                 Messages.Message("RMT_Msg_ChangesSaved".Translate(), MessageTypeDefOf.TaskCompletion, false);
                 Close();
             }

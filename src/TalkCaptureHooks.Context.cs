@@ -10,12 +10,12 @@ namespace RimTalkMemoryChain
     public static partial class TalkCaptureHooks
     {
         /// <summary>
-        /// Derives year, quadrum, day of quadrum and hour of day from the current tick, the same
-        /// way the short DialogueRecord constructor does.
+        /// Derives year, quadrum, day of quadrum and hour of day from the current absolute tick, the
+        /// same way the short DialogueRecord constructor does.
         /// </summary>
         private static void GetManualContextData(out int year, out Quadrum quadrum, out int dayOfQuadrum, out int hourOfDay)
         {
-            int ticks = Find.TickManager.TicksGame;
+            int ticks = Find.TickManager.TicksAbs;
             year = GenDate.Year(ticks, 0);
             quadrum = GenDate.Quadrum((long)ticks, 0);
             dayOfQuadrum = GenDate.DayOfQuadrum((long)ticks, 0);

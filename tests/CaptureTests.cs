@@ -16,6 +16,7 @@ public class CaptureTests : HostTest
     [Fact]
     public void TalkWithPlayerLineAndRepliesBecomesOneRecord()
     {
+        Game.InitNewGame(Quadrum.Septober);
         Run("pawn Alice Kitchen", "pawn Bob Bedroom");
         Verse.Root.PassTime(150000 - Find.TickManager.TicksGame);
         TalkService.StartTalk(P("Alice"), P("Bob"), new List<Pawn> { P("Alice"), P("Bob") }, "How is the harvest?");
@@ -27,12 +28,14 @@ public class CaptureTests : HostTest
         Assert.Equal(new[] { "Player", "Alice", "Bob" }, rec.pawnNames);
         Assert.Equal(new[] { RimTalk.Data.Cache.GetPlayer().thingIDNumber, P("Alice").thingIDNumber, P("Bob").thingIDNumber }, rec.pawnIDs);
         Assert.Equal("Kitchen", rec.location);
-        Assert.Equal((150000, GenDate.Year(150000, 0), GenDate.Quadrum(150000, 0), GenDate.DayOfQuadrum(150000, 0), 12),
-            (rec.ticksGame, rec.year, rec.quadrum, rec.dayOfQuadrum, rec.hourOfDay));
+        // The date is the game's start (Septober 1) plus the ticks passed: 2.5 days.
+        Assert.Equal((150000, 5500, Quadrum.Septober, 3, 12), (rec.ticksGame, rec.year, rec.quadrum, rec.dayOfQuadrum, rec.hourOfDay));
 
         Run("reply Alice: ", "reply Bob: Let us ask the visitors.");
         Assert.Single(Ledger.AllRecords);
         Assert.EndsWith("\nBob: Let us ask the visitors.", rec.rawText);
+        DialogueRecord plain = Ledger.AddRecord(new List<int>(), new List<string>(), "Bob: Noted.");
+        Assert.Equal((5500, Quadrum.Septober, 3, 12), (plain.year, plain.quadrum, plain.dayOfQuadrum, plain.hourOfDay));
     }
 
     [Fact]

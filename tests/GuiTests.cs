@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using RimTalkMemoryChain;
 using Verse;
 using Xunit;
@@ -133,6 +134,11 @@ public class GuiTests : HostTest
         int solo = MemoryRetrievalSettings.SoloRoundsPerPerson, multi = MemoryRetrievalSettings.MultiMinSimple;
         try
         {
+            for (int i = 0; i < 5; i++) RimTalkMemoryChain.ModSettings.ApiProfiles.Add(new ApiProfile("p" + i, "", "", ""));
+            Run("settings", "scroll 5000");
+            Assert.Equal("Summaries per person at least: 2", Texts("label").Last());
+            Run("scroll -5000", "close");
+            RimTalkMemoryChain.ModSettings.ApiProfiles.Clear();
             Run("settings", "click Show debug logs", "click Summarize older dialogues");
             Assert.Contains(Texts("label"), t => t.StartsWith("Summarizing is off"));
             Run("click Summarize older dialogues", "click Add Player2", "click Add custom API");
@@ -163,6 +169,8 @@ public class GuiTests : HostTest
             screen = Restart(Host.Data);
             Assert.Matches(@"\[ \] \s+#\d+ \{Player2\}", screen);
             Assert.DoesNotContain("My server", screen);
+            Scribe.Run(LoadSaveMode.LoadingVars, new XElement("SettingsBlock"), MemoryRetrievalSettings.ExposeData);
+            Assert.Equal(15, MemoryRetrievalSettings.MultiDetailWindow);
         }
         finally
         {

@@ -43,7 +43,10 @@ public class SummarizerTests : HostTest
     {
         using var server = new ChatServerProcess(false, "secret");
         UseProfile(server.Url, "secret", "big-model");
-        Run("pawn Alice Kitchen", "pawn Bob Kitchen", "talk Alice Bob", "reply Bob: Where is the medicine?");
+        Run("pawn Alice Kitchen", "pawn Bob Kitchen", "talk Alice Bob", "reply Bob: Where is the medicine?", "talk Bob", "reply Bob: Found it.");
+        // A request made before the worker picks up the last one replaces it and frees its record.
+        MemorySummarizer.RequestManualSummarize(1);
+        MemorySummarizer.RequestManualSummarize(2);
         MemorySummarizer.RequestManualSummarize(1);
         Assert.Equal("Re-summarize requested.", Messages.Live.Last());
         Assert.True(FramesUntil(() => Ledger.GetById(1).HasSummary, 15), "no summary arrived");

@@ -115,7 +115,10 @@ namespace Verse
     public class TickManager
     {
         internal int ticksGame;
+        /// <summary>Absolute tick at which this game started: the chosen starting quadrum's first day.</summary>
+        public int gameStartAbsTick;
         public int TicksGame => ticksGame;
+        public int TicksAbs => ticksGame + gameStartAbsTick;
     }
 
     public abstract class GameComponent : IExposable
@@ -142,10 +145,11 @@ namespace Verse
 
         public int GetNextThingID() => nextThingID++;
 
-        /// <summary>Starts a new game with a world and an empty map.</summary>
-        public static Game InitNewGame()
+        /// <summary>Starts a new game with a world and an empty map, in the given starting quadrum of the first year.</summary>
+        public static Game InitNewGame(Quadrum startingQuadrum = Quadrum.Aprimay)
         {
             var game = new Game();
+            game.tickManager.gameStartAbsTick = (int)startingQuadrum * GenDate.TicksPerQuadrum;
             Current.Game = game;
             Current.ProgramState = ProgramState.MapInitializing;
             game.World = new World();
@@ -163,6 +167,7 @@ namespace Verse
         public void ExposeData()
         {
             Scribe_Values.Look(ref tickManager.ticksGame, "ticksGame");
+            Scribe_Values.Look(ref tickManager.gameStartAbsTick, "gameStartAbsTick");
             Scribe_Values.Look(ref nextThingID, "nextThingID", 1);
             if (Scribe.mode == LoadSaveMode.LoadingVars) { World = new World(); CurrentMap = new Map(); }
             XElement worldNode = Scribe.mode == LoadSaveMode.Saving ? new XElement("world") : Scribe.curNode?.Element("world");

@@ -425,6 +425,7 @@ namespace Verse
         }
 
         public bool IsOpen<T>() => Windows.Any(w => w is T);
+        public T WindowOfType<T>() where T : Window => Windows.OfType<T>().FirstOrDefault();
     }
 
     public class FloatMenuOption
