@@ -62,6 +62,10 @@ namespace RimTalkMemoryChain
         /// Queue length kept with Interlocked next to PendingJobs and exposed through PendingCount.
         /// </summary>
         private static int _pendingCount = 0;
+        /// <summary>
+        /// Raised by ResetEverything; ProcessWork drops a job whose call began before a reset.
+        /// </summary>
+        private static volatile int _resetCount = 0;
 
         private static Thread _workerThread;
         private static volatile bool _running = false;
@@ -292,11 +296,13 @@ namespace RimTalkMemoryChain
         /// Otherwise the failure is counted; below MaxRetries the job is re-queued after a 3 s
         /// pause on the worker, and at MaxRetries it gets a fallback excerpt. Example: a fresh job
         /// that keeps failing reaches retryCount 1 and then 2, being re-queued each time, and at 3
-        /// the fallback is applied.
+        /// the fallback is applied. A job whose game was reset during its call or pause is dropped.
         /// </summary>
         private static void ProcessWork(SummarizeJob job)
         {
+            int resetCount = _resetCount;
             string summary = CallSummaryApi(job);
+            if (resetCount != _resetCount) return;
 
             if (!string.IsNullOrEmpty(summary))
             {
@@ -312,6 +318,7 @@ namespace RimTalkMemoryChain
                 if (job.retryCount < MaxRetries)
                 {
                     Thread.Sleep(3000);
+                    if (resetCount != _resetCount) return;
                     PendingJobs.Enqueue(job);
                     Interlocked.Increment(ref _pendingCount);
                 }
@@ -582,10 +589,12 @@ namespace RimTalkMemoryChain
 
         /// <summary>
         /// Clears what ClearQueues clears plus the priority slot, the backoff and the cached ledger
-        /// of an earlier game, so queued work can start at once on this game's ledger.
+        /// of an earlier game, so queued work can start at once on this game's ledger; a job still
+        /// running for the earlier game is dropped when it returns.
         /// </summary>
         public static void ResetEverything()
         {
+            _resetCount++;
             _priorityJob = null;
             while (PendingJobs.TryDequeue(out _)) { }
             while (MainThreadActions.TryDequeue(out _)) { }

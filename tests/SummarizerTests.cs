@@ -91,6 +91,23 @@ public class SummarizerTests : HostTest
     }
 
     [Fact]
+    public void RetryFromAnEarlierGameIsDroppedWhenAnotherGameStarts()
+    {
+        using var server = new ChatServerProcess(false, "--fail", "1");
+        UseProfile(server.Url);
+        Run("pawn Alice -", "talk Alice", "reply Alice: The old world.");
+        MemorySummarizer.RequestManualSummarize(1);
+        Assert.True(FramesUntil(() => server.Requests().Length == 1, 10), "no request arrived");
+        // The failed job waits 3 s before it is queued again; a new game starts meanwhile.
+        FramesUntil(() => false, 1);
+        Game.InitNewGame();
+        Run("pawn Bob -", "talk Bob", "reply Bob: The new world.");
+        FramesUntil(() => false, 5);
+        Assert.False(Ledger.GetById(1).HasSummary);
+        Assert.Single(server.Requests());
+    }
+
+    [Fact]
     public void ApiRepliesAreCutToTheirLengthLimits()
     {
         var parse = AccessTools.Method(typeof(MemorySummarizer), "ParseApiResponse");
