@@ -69,6 +69,11 @@ namespace RimTalkMemoryChain
         private static string _lastChain = "";
 
         /// <summary>
+        /// Drops the texts built in an earlier game, whose pawn ids and ticks a new game can repeat.
+        /// </summary>
+        public static void ClearCache() => _cache.Clear();
+
+        /// <summary>
         /// Returns an empty string for no speakers, an empty ledger or any exception, which is
         /// logged. A cached chain is reused only in the same tick and only when it is not empty.
         /// </summary>

@@ -1,6 +1,6 @@
 /*
  * Game component that runs the summarizer's main-thread queue from frame updates and resets
- * summarizer state when a game finishes loading.
+ * summarizer state and the memory text cache when a game finishes loading.
  */
 using Verse;
 namespace RimTalkMemoryChain
@@ -25,9 +25,10 @@ namespace RimTalkMemoryChain
         public override void FinalizeInit()
         {
             base.FinalizeInit();
-            // Drops jobs, pending ledger writes and the backoff left from an earlier session
-            // before this game starts.
+            // Drops jobs, pending ledger writes, the backoff and the memory texts left from an
+            // earlier session before this game starts.
             MemorySummarizer.ResetEverything();
+            MemoryRetrieval.ClearCache();
 
             // 建立 Hook 引用
             if (Find.World != null)

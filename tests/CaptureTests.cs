@@ -65,12 +65,11 @@ public class CaptureTests : HostTest
     public void PromptCarriesTheSpeakersMemoryChain()
     {
         Assert.False(PromptManager.Instance.VariableStore.Variables.ContainsKey("memory_chain"));
-        // Memory texts are cached per speaker set and tick; an hour of its own keeps other tests' texts apart.
-        Verse.Root.PassTime(7 * 2500 + 11);
         Run("pawn Alice Kitchen", "pawn Bob Kitchen", "pawn Carl -");
         string first = Run("talk Alice Bob");
         Assert.Contains("What they remember:\n\nContinue", first);
         Run("reply Alice: Did you feed the chickens?", "reply Bob: Twice.");
+        int tick = Find.TickManager.TicksGame;
         string second = Run("talk Bob Alice");
         Assert.Contains("What they remember:\nJust now | Kitchen | Alice, Bob\nAlice: Did you feed the chickens?\nBob: Twice.\nContinue", second);
         Assert.DoesNotContain("STALE", second);
@@ -78,6 +77,11 @@ public class CaptureTests : HostTest
         MemoryRetrievalSettings.RecordLocation = false;
         try { Assert.Contains("Just now | Alice, Bob\n", Run("hours 1", "talk Alice")); }
         finally { MemoryRetrievalSettings.RecordLocation = true; }
+        // Another game with the same pawn ids at the same tick remembers nothing of the earlier one.
+        Game.InitNewGame();
+        Run("pawn Alice Kitchen", "pawn Bob Kitchen");
+        Verse.Root.PassTime(tick - Find.TickManager.TicksGame);
+        Assert.Contains("What they remember:\n\nContinue", Run("talk Bob Alice"));
     }
 }
 
