@@ -14,7 +14,7 @@ using RimWorld;
 namespace RimTalkMemoryChain
 {
     /// <summary>
-    /// One chosen record: full text when isDetailed, otherwise its summary, with _refRec kept for
+    /// One chosen record: full text when isDetailed, otherwise its summary, with record kept for
     /// building the header.
     /// </summary>
     internal class MemoryResult
@@ -24,7 +24,7 @@ namespace RimTalkMemoryChain
         public string timeDisplay;
         public string pawnLabel;
         public bool isDetailed;
-        public DialogueRecord _refRec;
+        public DialogueRecord record;
     }
     /// <summary>
     /// Limits for one build, taken from the solo, duo or multi settings.
@@ -105,14 +105,14 @@ namespace RimTalkMemoryChain
                 for (int s = 0; s < speakers.Count; s++)
                     if (speakers[s] != null) spIds.Add(speakers[s].thingIDNumber);
 
-                var detailedSet = new HashSet<int>();
+                var takenIds = new HashSet<int>();
                 var results = new List<MemoryResult>();
-                // personDetailCount counts every entry a speaker is in, full or summary, and
+                // personEntryCount counts every entry a speaker is in, full or summary, and
                 // personDetailedCount counts the full ones, so their difference is that speaker's
                 // summary count.
-                var personDetailCount = new Dictionary<int, int>();
+                var personEntryCount = new Dictionary<int, int>();
                 var personDetailedCount = new Dictionary<int, int>();
-                foreach (int pid in spIds) { personDetailCount[pid] = 0; personDetailedCount[pid] = 0; }
+                foreach (int pid in spIds) { personEntryCount[pid] = 0; personDetailedCount[pid] = 0; }
 
                 // === Pass 1: 逐条检查是否有人名需要详细版 ===
                 int detailStart = Math.Max(0, count - p.detailWindow);
@@ -137,13 +137,13 @@ namespace RimTalkMemoryChain
                     if (needDetail)
                     {
                         results.Add(MakeResult(rec, true));
-                        detailedSet.Add(rec.id);
+                        takenIds.Add(rec.id);
                         dCount++;
                         for (int pi = 0; pi < rec.pawnIDs.Count; pi++)
                         {
                             int pid = rec.pawnIDs[pi];
-                            if (personDetailCount.ContainsKey(pid))
-                            { personDetailCount[pid]++; personDetailedCount[pid]++; }
+                            if (personEntryCount.ContainsKey(pid))
+                            { personEntryCount[pid]++; personDetailedCount[pid]++; }
                         }
                     }
                 }
@@ -152,7 +152,7 @@ namespace RimTalkMemoryChain
                 for (int i = count - 1; i >= 0; i--)
                 {
                     var rec = all[i];
-                    if (detailedSet.Contains(rec.id)) continue;
+                    if (takenIds.Contains(rec.id)) continue;
                     // Going from the end, the scan stops at the first record older than the
                     // window; with 24 hours the window is 60000 ticks.
                     if (p.timeWindowTicks > 0 && nowTicks - rec.ticksGame > p.timeWindowTicks) break;
@@ -166,7 +166,7 @@ namespace RimTalkMemoryChain
                             int pid = rec.pawnIDs[pi];
                             if (spIds.Contains(pid))
                             {
-                                int d = personDetailCount[pid];
+                                int d = personEntryCount[pid];
                                 int s = d - personDetailedCount[pid];
                                 // Example: with roundsPerPerson 3 and minSimple 1, a speaker in
                                 // three full entries has d 3 and s 0, so one summary is still
@@ -177,19 +177,19 @@ namespace RimTalkMemoryChain
                         if (needSimple)
                         {
                             results.Add(MakeResult(rec, false));
-                            // Adding the id to detailedSet keeps the same record from being taken
+                            // Adding the id to takenIds keeps the same record from being taken
                             // twice.
-                            detailedSet.Add(rec.id);
+                            takenIds.Add(rec.id);
                             for (int pi = 0; pi < rec.pawnIDs.Count; pi++)
                             {
                                 int pid = rec.pawnIDs[pi];
-                                if (personDetailCount.ContainsKey(pid)) personDetailCount[pid]++;
+                                if (personEntryCount.ContainsKey(pid)) personEntryCount[pid]++;
                             }
                             // 提前退出：所有人轮数和最低摘要都已满足
                             bool allReady = true;
                             foreach (int pid in spIds)
                             {
-                                int d = personDetailCount[pid];
+                                int d = personEntryCount[pid];
                                 int s = d - personDetailedCount[pid];
                                 if (d < p.roundsPerPerson || s < p.minSimple) { allReady = false; break; }
                             }
@@ -205,14 +205,14 @@ namespace RimTalkMemoryChain
                 var sb = new StringBuilder();
                 foreach (var mr in results)
                 {
-                    string timeStr = GetRelativeTime(nowTicks, mr._refRec);
-                    string locStr = !string.IsNullOrEmpty(mr._refRec.location) ? mr._refRec.location : (string)"RMT_Location_Unknown".Translate();
+                    string timeStr = GetRelativeTime(nowTicks, mr.record);
+                    string locStr = !string.IsNullOrEmpty(mr.record.location) ? mr.record.location : (string)"RMT_Location_Unknown".Translate();
                     // Location shows only when RecordLocation is on, and an empty location then
                     // prints the unknown label.
                     string locPart = MemoryRetrievalSettings.RecordLocation ? $" | {locStr}" : "";
 
-                    string pawnsStr = mr._refRec.pawnNames != null
-                        ? string.Join((string)"RMT_Dialogue_JoinNames".Translate(), mr._refRec.pawnNames)
+                    string pawnsStr = mr.record.pawnNames != null
+                        ? string.Join((string)"RMT_Dialogue_JoinNames".Translate(), mr.record.pawnNames)
                         : (string)"RMT_Status_UnknownName".Translate();
 
                     // 记录头部在前，正文在后
@@ -342,7 +342,7 @@ namespace RimTalkMemoryChain
 
         /// <summary>
         /// Full entries carry the raw text and summary entries the summary; the header is built
-        /// later from _refRec.
+        /// later from record.
         /// </summary>
         private static MemoryResult MakeResult(DialogueRecord rec, bool detailed)
         {
@@ -351,7 +351,7 @@ namespace RimTalkMemoryChain
                 recordId = rec.id,
                 text = detailed ? rec.rawText : rec.summary,
                 isDetailed = detailed,
-                _refRec = rec
+                record = rec
             };
         }
     }

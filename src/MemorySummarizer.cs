@@ -197,8 +197,9 @@ namespace RimTalkMemoryChain
 
         /// <summary>
         /// The scan runs at most once per 5 s and only when at least one enabled profile has a URL.
+        /// The record id is not read: the scan picks the records itself.
         /// </summary>
-        public static void RequestSummarize(int unused1)
+        public static void RequestSummarize(int recordId)
         {
             if (!ModSettings.EnableSummary || !_running) return;
             if ((DateTime.Now - _lastScanTime).TotalSeconds < 5) return;

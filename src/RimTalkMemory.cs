@@ -46,7 +46,7 @@ namespace RimTalkMemoryChain
                 _harmony = new HarmonyLib.Harmony(ModNamespace);
                 // Runs before registration, so old "memory_chain" entries are removed from the
                 // prompt variable store before the hook is added again.
-                CleanPersistentVirus();
+                RemoveStoredMemoryChainVariables();
                 // TypeByName returns null when the host assembly is not loaded, and then
                 // registration is skipped and only the ready message is logged.
                 var registryType = AccessTools.TypeByName("RimTalk.API.ContextHookRegistry");
@@ -103,7 +103,7 @@ namespace RimTalkMemoryChain
         /// checks each step for null. A missing type or member leaves the store untouched, and the
         /// empty catch discards any exception.
         /// </summary>
-        private static void CleanPersistentVirus()
+        private static void RemoveStoredMemoryChainVariables()
         {
             try
             {
@@ -155,16 +155,16 @@ namespace RimTalkMemoryChain
         /// <summary>
         /// Re-translated on every read rather than stored.
         /// </summary>
-        private static string TooltipCache => "RMT_UI_ToggleTooltip".Translate();
+        private static string Tooltip => "RMT_UI_ToggleTooltip".Translate();
         internal static void Register()
         {
             // Uses a Harmony id separate from the injection's namespace.
             var harmony = new Harmony("RimTalk.MemoryChain.Toggle");
             // If the method is not found, no patch is applied and the button never appears.
-            var mInfoDpsc = AccessTools.Method(typeof(PlaySettings), "DoPlaySettingsGlobalControls");
-            if (mInfoDpsc != null)
+            var mDoPlaySettings = AccessTools.Method(typeof(PlaySettings), "DoPlaySettingsGlobalControls");
+            if (mDoPlaySettings != null)
             {
-                harmony.Patch(mInfoDpsc, postfix: new HarmonyMethod(typeof(MemoryChainTogglePatch), nameof(Postfix)));
+                harmony.Patch(mDoPlaySettings, postfix: new HarmonyMethod(typeof(MemoryChainTogglePatch), nameof(Postfix)));
             }
         }
         /// <summary>
@@ -175,7 +175,7 @@ namespace RimTalkMemoryChain
             // Draws only in the colony map view during play, not in the world view or menus.
             if (worldView || row == null || Current.ProgramState != ProgramState.Playing) return;
             if (TargetLedger == null) return;
-            if (row.ButtonIcon(Icon, TooltipCache))
+            if (row.ButtonIcon(Icon, Tooltip))
             {
                 _open = !_open;
                 if (_open)
@@ -496,7 +496,7 @@ namespace RimTalkMemoryChain
     }
 
     /// <summary>
-    /// Edits lowercase copies only in the sense of buffers: the summary and raw text are copied
+    /// Edits buffered copies: the summary and raw text are copied
     /// into buffers, and the record changes only when Save All is pressed. Discard, Escape or the X
     /// drop the buffers.
     /// </summary>

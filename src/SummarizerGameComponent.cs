@@ -7,17 +7,17 @@ namespace RimTalkMemoryChain
 {
     public class SummarizerGameComponent : GameComponent
     {
-        private int _tickDivider = 0;
+        private int _frameCounter = 0;
 
         public SummarizerGameComponent(Game game) { }
 
         // 每帧计数，每60帧（约1秒）处理一次主线程队列
         public override void GameComponentUpdate()
         {
-            _tickDivider++;
-            if (_tickDivider >= 60)
+            _frameCounter++;
+            if (_frameCounter >= 60)
             {
-                _tickDivider = 0;
+                _frameCounter = 0;
                 MemorySummarizer.ProcessMainThreadActions();
             }
         }

@@ -473,7 +473,7 @@ namespace RimTalkMemoryChain
             }
             sb.Append($"{speakerName}{"RMT_Dialogue_Separator".Translate()}{text}");
 
-            GetManualContextData(out int tick, out Quadrum quadrum, out int year, out int day);
+            GetCurrentDate(out int year, out Quadrum quadrum, out int day, out int hour);
 
             // The location comes from the request-time snapshot. When no snapshot exists for this
             // Guid, the unknown-location text is used.
@@ -484,7 +484,7 @@ namespace RimTalkMemoryChain
             // merged text.
             DialogueRecord rec = ledger.AddRecord(new List<int>(), new List<string>(),
                                                   sb.ToString(), Find.TickManager.TicksGame,
-                                                  tick, quadrum, year, day);
+                                                  year, quadrum, day, hour);
             rec.location = pawnLoc;
 
             // 从文本解析参与者名字

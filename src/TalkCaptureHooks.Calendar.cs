@@ -13,7 +13,7 @@ namespace RimTalkMemoryChain
         /// Derives year, quadrum, day of quadrum and hour of day from the current absolute tick, the
         /// same way the short DialogueRecord constructor does.
         /// </summary>
-        private static void GetManualContextData(out int year, out Quadrum quadrum, out int dayOfQuadrum, out int hourOfDay)
+        private static void GetCurrentDate(out int year, out Quadrum quadrum, out int dayOfQuadrum, out int hourOfDay)
         {
             int ticks = Find.TickManager.TicksAbs;
             year = GenDate.Year(ticks, 0);
