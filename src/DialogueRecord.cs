@@ -102,8 +102,8 @@ namespace RimTalkMemoryChain
             // GenDate takes as an absolute tick: the game's start tick is added.
             int absTicks = ticksGame + (Find.TickManager?.gameStartAbsTick ?? 0);
             this.year = GenDate.Year(absTicks, 0);
-            this.quadrum = GenDate.Quadrum((long)absTicks, 0);
-            this.dayOfQuadrum = GenDate.DayOfQuadrum((long)absTicks, 0);
+            this.quadrum = GenDate.Quadrum(absTicks, 0);
+            this.dayOfQuadrum = GenDate.DayOfQuadrum(absTicks, 0);
             // One game day is 60000 ticks, so the position within the day is scaled to 0–23. For
             // ticks 150000: 150000 % 60000 = 30000, and 30000 * 24 / 60000 = 12. Multiplying
             // before dividing keeps the fraction, and 59999 * 24 still fits in an int.

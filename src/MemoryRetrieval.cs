@@ -212,7 +212,7 @@ namespace RimTalkMemoryChain
                     string locPart = MemoryRetrievalSettings.RecordLocation ? $" | {locStr}" : "";
 
                     string pawnsStr = mr.record.pawnNames != null
-                        ? string.Join((string)"RMT_Dialogue_JoinNames".Translate(), mr.record.pawnNames)
+                        ? string.Join("RMT_Dialogue_JoinNames".Translate(), mr.record.pawnNames)
                         : (string)"RMT_Status_UnknownName".Translate();
 
                     // 记录头部在前，正文在后
@@ -312,21 +312,9 @@ namespace RimTalkMemoryChain
             int recDay = GenDate.DaysPassedAt(rec.ticksGame);
             int daysDiff = nowDay - recDay;
 
-            if (daysDiff == 0)
-            {
-                string timeOfDay = rec.TimePeriod;
-                return string.Format("RMT_Time_Today".Translate(), timeOfDay);
-            }
-            if (daysDiff == 1)
-            {
-                string timeOfDay = rec.TimePeriod;
-                return string.Format("RMT_Time_Yesterday".Translate(), timeOfDay);
-            }
-            if (daysDiff < 7)
-            {
-                string timeOfDay = rec.TimePeriod;
-                return string.Format("RMT_Time_DaysAgo".Translate(), daysDiff, timeOfDay);
-            }
+            if (daysDiff == 0) return string.Format("RMT_Time_Today".Translate(), rec.TimePeriod);
+            if (daysDiff == 1) return string.Format("RMT_Time_Yesterday".Translate(), rec.TimePeriod);
+            if (daysDiff < 7) return string.Format("RMT_Time_DaysAgo".Translate(), daysDiff, rec.TimePeriod);
             if (daysDiff < 12) return string.Format("RMT_Time_AboutAWeekAgo".Translate(), rec.TimePeriod);
             if (daysDiff < 25) return string.Format("RMT_Time_AboutWeeksAgo".Translate(), rec.TimePeriod);
 

@@ -101,10 +101,8 @@ namespace RimTalkMemoryChain
         /// </summary>
         public static void ClearQueues()
         {
-            SummarizeJob outJob;
-            while (PendingJobs.TryDequeue(out outJob)) { }
-            Action action;
-            while (MainThreadActions.TryDequeue(out action)) { }
+            while (PendingJobs.TryDequeue(out _)) { }
+            while (MainThreadActions.TryDequeue(out _)) { }
             ProcessingIds.Clear();
             FailCountMap.Clear();
             _pendingCount = 0;
@@ -173,7 +171,7 @@ namespace RimTalkMemoryChain
                 rawText = record.rawText,
                 location = record.location,
                 pawnNames = record.pawnNames != null && record.pawnNames.Count > 0
-            ? string.Join((string)"RMT_Dialogue_JoinNames".Translate(), record.pawnNames.ToArray())
+            ? string.Join("RMT_Dialogue_JoinNames".Translate(), record.pawnNames)
             : (string)"RMT_Status_UnknownName".Translate(),
                 retryCount = 0,
                 isManual = true
@@ -204,7 +202,7 @@ namespace RimTalkMemoryChain
             if (!ModSettings.EnableSummary || !_running) return;
             if ((DateTime.Now - _lastScanTime).TotalSeconds < 5) return;
             _lastScanTime = DateTime.Now;
-            if (ModSettings.ApiProfiles.Where(p => p.isEnabled && !string.IsNullOrEmpty(p.url)).ToList().Count == 0) return;
+            if (!ModSettings.ApiProfiles.Any(p => p.isEnabled && !string.IsNullOrEmpty(p.url))) return;
 
             if (_cachedLedger == null)
                 _cachedLedger = Find.World?.GetComponent<DialogueLedger>();
@@ -238,7 +236,7 @@ namespace RimTalkMemoryChain
                         rawText = r.rawText,
                         location = r.location,
                         pawnNames = r.pawnNames != null && r.pawnNames.Count > 0
-                            ? string.Join("、", r.pawnNames.ToArray())
+                            ? string.Join("、", r.pawnNames)
                             : "??",
                         retryCount = failCount,
                         isManual = false
@@ -416,7 +414,7 @@ namespace RimTalkMemoryChain
         {
             if (ModSettings.ShowDebugLogs)
             {
-                Verse.Log.Message("[MemoryChain] API Raw Response: " + json);
+                Log.Message("[MemoryChain] API Raw Response: " + json);
             }
             try
             {

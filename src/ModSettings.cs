@@ -9,7 +9,6 @@
 using System.Collections.Generic;
 using Verse;
 using UnityEngine;
-using RimTalkMemoryChain;
 
 namespace RimTalkMemoryChain
 {

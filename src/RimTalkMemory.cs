@@ -29,7 +29,7 @@ namespace RimTalkMemoryChain
     [StaticConstructorOnStartup]
     public static class MemoryChainInjection
     {
-        private static HarmonyLib.Harmony _harmony;
+        private static Harmony _harmony;
         /// <summary>
         /// Serves as both the Harmony id and the owner key passed to the registry when
         /// unregistering and registering.
@@ -43,7 +43,7 @@ namespace RimTalkMemoryChain
         {
             try
             {
-                _harmony = new HarmonyLib.Harmony(ModNamespace);
+                _harmony = new Harmony(ModNamespace);
                 // Runs before registration, so old "memory_chain" entries are removed from the
                 // prompt variable store before the hook is added again.
                 RemoveStoredMemoryChainVariables();
@@ -71,8 +71,7 @@ namespace RimTalkMemoryChain
                                 if (allPawnsProp == null) return "";
                                 var pawns = allPawnsProp.GetValue(ctxObj) as List<Pawn>;
                                 if (pawns == null || pawns.Count == 0) return "";
-                                string result = MemoryRetrieval.BuildMemoryContext(pawns);
-                                return result ?? "";
+                                return MemoryRetrieval.BuildMemoryContext(pawns) ?? "";
                             }
                             catch (Exception ex)
                             {

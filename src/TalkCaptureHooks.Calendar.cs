@@ -17,8 +17,8 @@ namespace RimTalkMemoryChain
         {
             int ticks = Find.TickManager.TicksAbs;
             year = GenDate.Year(ticks, 0);
-            quadrum = GenDate.Quadrum((long)ticks, 0);
-            dayOfQuadrum = GenDate.DayOfQuadrum((long)ticks, 0);
+            quadrum = GenDate.Quadrum(ticks, 0);
+            dayOfQuadrum = GenDate.DayOfQuadrum(ticks, 0);
             hourOfDay = (ticks % 60000) * 24 / 60000;
         }
     }

@@ -126,24 +126,24 @@ namespace RimTalkMemoryChain
         {
             try
             {
-                _getLocationStrMethod = HarmonyLib.AccessTools.Method(
-                    HarmonyLib.AccessTools.TypeByName("RimTalk.Prompt.PromptContextProvider"),
+                _getLocationStrMethod = AccessTools.Method(
+                    AccessTools.TypeByName("RimTalk.Prompt.PromptContextProvider"),
                     "GetLocationString",
                     new Type[] { typeof(Pawn) }
                 );
-                _tryGetPawnVarMethod = HarmonyLib.AccessTools.Method(
-                    HarmonyLib.AccessTools.TypeByName("RimTalk.Prompt.ContextHookRegistry"),
+                _tryGetPawnVarMethod = AccessTools.Method(
+                    AccessTools.TypeByName("RimTalk.Prompt.ContextHookRegistry"),
                     "TryGetPawnVariable",
                     new Type[] { typeof(Pawn), typeof(string), typeof(string).MakeByRefType() }
                 );
 
-                Type promptManagerType = HarmonyLib.AccessTools.TypeByName("RimTalk.Prompt.PromptManager");
+                Type promptManagerType = AccessTools.TypeByName("RimTalk.Prompt.PromptManager");
                 MemoryChainLog.Debug("RMT_Debug_PatchesStart".Translate());
 
                 _harmony = new Harmony("RimTalk.MemoryChain.Capture");
 
                 // 拓扑补丁：ApiHistory 数据源
-                Type apiHistoryType = HarmonyLib.AccessTools.TypeByName("RimTalk.Data.ApiHistory");
+                Type apiHistoryType = AccessTools.TypeByName("RimTalk.Data.ApiHistory");
                 if (apiHistoryType == null)
                 {
                     MemoryChainLog.Warning(string.Format("RMT_Log_TypeNotFound".Translate(), "ApiHistory"));
@@ -151,15 +151,15 @@ namespace RimTalkMemoryChain
                 }
                 // The postfixes receive the API log only as object, so its type is taken from
                 // GetApiLog's return type. TalkRequest and Id are then looked up on that type.
-                Type apiLogType = HarmonyLib.AccessTools.Method(apiHistoryType, "GetApiLog")?.ReturnType;
+                Type apiLogType = AccessTools.Method(apiHistoryType, "GetApiLog")?.ReturnType;
                 MemoryChainLog.Debug(string.Format("RMT_Debug_ApiLogType".Translate(), apiLogType?.FullName ?? "NULL"));
 
                 if (apiLogType != null)
                 {
-                    _talkReqProp = HarmonyLib.AccessTools.Property(apiLogType, "TalkRequest");
-                    _talkReqField = HarmonyLib.AccessTools.Field(apiLogType, "TalkRequest");
-                    _apiLogIdProp = HarmonyLib.AccessTools.Property(apiLogType, "Id");
-                    _apiLogIdField = HarmonyLib.AccessTools.Field(apiLogType, "Id");
+                    _talkReqProp = AccessTools.Property(apiLogType, "TalkRequest");
+                    _talkReqField = AccessTools.Field(apiLogType, "TalkRequest");
+                    _apiLogIdProp = AccessTools.Property(apiLogType, "Id");
+                    _apiLogIdField = AccessTools.Field(apiLogType, "Id");
 
                     // Talk-request members are resolved only when TalkRequest exists as a property
                     // or a field. Otherwise _initProp stays null, and the fallback in
@@ -167,12 +167,12 @@ namespace RimTalkMemoryChain
                     Type talkReqType = _talkReqProp?.PropertyType ?? _talkReqField?.FieldType;
                     if (talkReqType != null)
                     {
-                        _initProp = HarmonyLib.AccessTools.Property(talkReqType, "Initiator");
-                        _recipProp = HarmonyLib.AccessTools.Property(talkReqType, "Recipient");
-                        _rawPromptProp = HarmonyLib.AccessTools.Property(talkReqType, "RawPrompt");
-                        _talkTypeProp = HarmonyLib.AccessTools.Property(talkReqType, "TalkType");
-                        _participantsProp = HarmonyLib.AccessTools.Property(talkReqType, "Participants");
-                        _participantsField = HarmonyLib.AccessTools.Field(talkReqType, "Participants");
+                        _initProp = AccessTools.Property(talkReqType, "Initiator");
+                        _recipProp = AccessTools.Property(talkReqType, "Recipient");
+                        _rawPromptProp = AccessTools.Property(talkReqType, "RawPrompt");
+                        _talkTypeProp = AccessTools.Property(talkReqType, "TalkType");
+                        _participantsProp = AccessTools.Property(talkReqType, "Participants");
+                        _participantsField = AccessTools.Field(talkReqType, "Participants");
                     }
                 }
                 MemoryChainLog.Debug(string.Format("RMT_Debug_ReflectionInfo".Translate(),
@@ -185,17 +185,17 @@ namespace RimTalkMemoryChain
                 {
                     // TryGetAllPawns reads LastContext as a static property. AllPawns is looked up
                     // on LastContext's declared type.
-                    _lastContextProp = HarmonyLib.AccessTools.Property(promptManagerType, "LastContext");
+                    _lastContextProp = AccessTools.Property(promptManagerType, "LastContext");
                     if (_lastContextProp != null)
                     {
-                        _mapProp = HarmonyLib.AccessTools.Property(_lastContextProp.PropertyType, "Map");
-                        _allPawnsProp = HarmonyLib.AccessTools.Property(_lastContextProp.PropertyType, "AllPawns");
+                        _mapProp = AccessTools.Property(_lastContextProp.PropertyType, "Map");
+                        _allPawnsProp = AccessTools.Property(_lastContextProp.PropertyType, "AllPawns");
                     }
                 }
                 else { MemoryChainLog.Debug("RMT_Debug_PromptManagerNotFound".Translate()); }
 
                 // ApiHistory.AddRequest → 快照
-                MethodInfo mAddReq = HarmonyLib.AccessTools.Method(apiHistoryType, "AddRequest");
+                MethodInfo mAddReq = AccessTools.Method(apiHistoryType, "AddRequest");
                 if (mAddReq != null)
                 {
                     // Harmony binds postfix parameters by name, so the postfix signatures must
@@ -206,7 +206,7 @@ namespace RimTalkMemoryChain
                 else { MemoryChainLog.Warning(string.Format("RMT_Log_MethodNotFound".Translate(), "AddRequest")); }
 
                 // ApiHistory.AddResponse → 创建结案对话记录
-                MethodInfo mAddRes = HarmonyLib.AccessTools.Method(apiHistoryType, "AddResponse");
+                MethodInfo mAddRes = AccessTools.Method(apiHistoryType, "AddResponse");
                 if (mAddRes != null)
                 {
                     _harmony.Patch(mAddRes, postfix: new HarmonyMethod(typeof(TalkCaptureHooks), nameof(Postfix_AddResponse)));
@@ -215,7 +215,7 @@ namespace RimTalkMemoryChain
                 else { MemoryChainLog.Warning(string.Format("RMT_Log_MethodNotFound".Translate(), "AddResponse")); }
 
                 // ApiHistory.AddUserHistory → 缓冲玩家指令，等 AddResponse 时合并写入
-                MethodInfo mAddUserHistory = HarmonyLib.AccessTools.Method(apiHistoryType, "AddUserHistory");
+                MethodInfo mAddUserHistory = AccessTools.Method(apiHistoryType, "AddUserHistory");
                 if (mAddUserHistory != null)
                 {
                     _harmony.Patch(mAddUserHistory, postfix: new HarmonyMethod(typeof(TalkCaptureHooks), nameof(Postfix_AddUserHistory)));
