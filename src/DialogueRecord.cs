@@ -107,7 +107,7 @@ namespace RimTalkMemoryChain
             // One game day is 60000 ticks, so the position within the day is scaled to 0–23. For
             // ticks 150000: 150000 % 60000 = 30000, and 30000 * 24 / 60000 = 12. Multiplying
             // before dividing keeps the fraction, and 59999 * 24 still fits in an int.
-            this.hourOfDay = (absTicks % 60000) * 24 / 60000;
+            this.hourOfDay = (absTicks % GenDate.TicksPerDay) * GenDate.HoursPerDay / GenDate.TicksPerDay;
         }
 
         /// <summary>

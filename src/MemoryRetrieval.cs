@@ -266,7 +266,7 @@ namespace RimTalkMemoryChain
                 p.roundsPerPerson = MemoryRetrievalSettings.SoloRoundsPerPerson;
                 p.maxDetailed = MemoryRetrievalSettings.SoloMaxDetailed;
                 p.detailWindow = MemoryRetrievalSettings.SoloDetailWindow;
-                p.timeWindowTicks = MemoryRetrievalSettings.SoloTimeWindowHours * 2500;
+                p.timeWindowTicks = MemoryRetrievalSettings.SoloTimeWindowHours * GenDate.TicksPerHour;
                 p.minSimple = MemoryRetrievalSettings.SoloMinSimple;
                 p.perPersonMaxDetailed = int.MaxValue;
             }
@@ -275,7 +275,7 @@ namespace RimTalkMemoryChain
                 p.roundsPerPerson = MemoryRetrievalSettings.DuoRoundsPerPerson;
                 p.maxDetailed = MemoryRetrievalSettings.DuoMaxDetailed;
                 p.detailWindow = MemoryRetrievalSettings.DuoDetailWindow;
-                p.timeWindowTicks = MemoryRetrievalSettings.DuoTimeWindowHours * 2500;
+                p.timeWindowTicks = MemoryRetrievalSettings.DuoTimeWindowHours * GenDate.TicksPerHour;
                 p.minSimple = MemoryRetrievalSettings.DuoMinSimple;
                 p.perPersonMaxDetailed = MemoryRetrievalSettings.DuoPerPersonMaxDetailed;
             }
@@ -284,7 +284,7 @@ namespace RimTalkMemoryChain
                 p.roundsPerPerson = MemoryRetrievalSettings.MultiRoundsPerPerson;
                 p.maxDetailed = MemoryRetrievalSettings.MultiMaxDetailed;
                 p.detailWindow = MemoryRetrievalSettings.MultiDetailWindow;
-                p.timeWindowTicks = MemoryRetrievalSettings.MultiTimeWindowHours * 2500;
+                p.timeWindowTicks = MemoryRetrievalSettings.MultiTimeWindowHours * GenDate.TicksPerHour;
                 p.minSimple = MemoryRetrievalSettings.MultiMinSimple;
                 p.perPersonMaxDetailed = MemoryRetrievalSettings.MultiPerPersonMaxDetailed;
             }

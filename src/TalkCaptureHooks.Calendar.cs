@@ -19,7 +19,7 @@ namespace RimTalkMemoryChain
             year = GenDate.Year(ticks, 0);
             quadrum = GenDate.Quadrum(ticks, 0);
             dayOfQuadrum = GenDate.DayOfQuadrum(ticks, 0);
-            hourOfDay = (ticks % 60000) * 24 / 60000;
+            hourOfDay = (ticks % GenDate.TicksPerDay) * GenDate.HoursPerDay / GenDate.TicksPerDay;
         }
     }
 }

@@ -21,7 +21,7 @@ namespace RimWorld
 
     public static class GenDate
     {
-        public const int TicksPerHour = 2500, TicksPerDay = 60000, DaysPerQuadrum = 15;
+        public const int TicksPerHour = 2500, TicksPerDay = 60000, HoursPerDay = 24, DaysPerQuadrum = 15;
         public const int TicksPerQuadrum = TicksPerDay * DaysPerQuadrum, TicksPerYear = TicksPerQuadrum * 4;
         public static int Year(long absTicks, float longitude) => 5500 + (int)(absTicks / TicksPerYear);
         public static RimWorld.Quadrum Quadrum(long absTicks, float longitude) => (RimWorld.Quadrum)(absTicks / TicksPerQuadrum % 4);
