@@ -412,10 +412,7 @@ namespace RimTalkMemoryChain
         /// </summary>
         private static string ParseApiResponse(string json, string rawText)
         {
-            if (ModSettings.ShowDebugLogs)
-            {
-                Log.Message("[MemoryChain] API Raw Response: " + json);
-            }
+            MemoryChainLog.Debug("[MemoryChain] API Raw Response: " + json);
             try
             {
                 string content = ExtractJsonString(json, "content");
